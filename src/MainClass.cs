@@ -67,7 +67,12 @@ namespace RandomFilePicker.Console
                     var path = picker.CurrentFile;
 
                     System.Console.WriteLine(Localisation.Opening + path);
-                    Process.Start(path);
+                    // Mono's shell-execute starts only files with an execute bit, so on Unix the
+                    // desktop's opener is handed the file.
+                    if (Environment.OSVersion.Platform == PlatformID.Unix)
+                        Process.Start("xdg-open", string.Format("\"{0}\"", path));
+                    else
+                        Process.Start(path);
                     
                     while (true)
                     {
