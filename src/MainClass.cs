@@ -169,7 +169,7 @@ namespace RandomFilePicker.Console
         private static string[] GetExtensionFilters()
         {
             var filters = DefaultFilenameFilters;
-            System.Console.WriteLine(Localisation.NameFilters_Status + string.Join("; ", filters));
+            System.Console.WriteLine(Localisation.NameFilters_Status, string.Join("; ", filters));
 
             var edit = false;
             var time = TimeSpan.FromSeconds(.5);
@@ -205,7 +205,7 @@ namespace RandomFilePicker.Console
                 // dropped, so "PNG, jpg" becomes png and jpg, and input of only separators yields
                 // an empty filter list.
                 filters = s.ToLower().Split(new[] { ' ', ',' }, StringSplitOptions.RemoveEmptyEntries);
-                System.Console.WriteLine(Localisation.NameFilters_Status + string.Join("; ", filters) + "\n" + Localisation.NameFilters_AcceptPrompt);
+                System.Console.WriteLine(Localisation.NameFilters_Status + "\n" + Localisation.NameFilters_AcceptPrompt, string.Join("; ", filters));
                 if (System.Console.ReadKey(true).Key == ConsoleKey.Y)
                     edit = false;
             }
