@@ -14,8 +14,8 @@ namespace RandomFilePicker.Tests
         {
             foreach (var file in new[] { "a.png", "b/1.PNG", "b/2.jpg", "b/3.bmp", "b/c/4.jpg", "d/notes.txt" })
             {
-                Directory.CreateDirectory(Path.GetDirectoryName(Dir(file)));
-                File.WriteAllText(Dir(file), "");
+                Directory.CreateDirectory(Path.GetDirectoryName(FullPath(file)));
+                File.WriteAllText(FullPath(file), "");
             }
         }
 
@@ -31,37 +31,37 @@ namespace RandomFilePicker.Tests
             var picker = Scan(new[] { "png" }, () => dirCount++);
 
             Assert.Equal(4, dirCount);
-            Assert.Equal(new[] { root, Dir("b") }.OrderBy(d => d), picker.MatchedDirectories.OrderBy(d => d));
+            Assert.Equal(new[] { root, FullPath("b") }.OrderBy(d => d), picker.MatchedDirectories.OrderBy(d => d));
         }
 
         [Fact]
         public void MissingPathsAddNothingAndEmptyFiltersMatchEveryFile()
         {
-            Assert.Empty(Scan(new[] { "png" }, null, Dir("missing")).MatchedDirectories);
+            Assert.Empty(Scan(new[] { "png" }, null, FullPath("missing")).MatchedDirectories);
 
-            var picker = Scan(new string[0], null, Dir("missing"), Dir("d"));
+            var picker = Scan(new string[0], null, FullPath("missing"), FullPath("d"));
 
-            Assert.Equal(new[] { Dir("d") }, picker.MatchedDirectories);
-            Assert.Equal(Dir("d/notes.txt"), Pick(picker));
+            Assert.Equal(new[] { FullPath("d") }, picker.MatchedDirectories);
+            Assert.Equal(FullPath("d/notes.txt"), Pick(picker));
         }
 
         [Fact]
         public void PicksShowEachFileOfAFolderOnceBeforeAnyRepeat()
         {
             var picker = Scan(new[] { "png", "jpg", "bmp" });
-            Goto(picker, Dir("b"));
+            Goto(picker, FullPath("b"));
 
             var files = Enumerable.Range(0, 3).Select(i => Pick(picker)).OrderBy(f => f);
 
-            Assert.Equal(new[] { Dir("b/1.PNG"), Dir("b/2.jpg"), Dir("b/3.bmp") }, files);
-            Assert.StartsWith(Dir("b"), Pick(picker));
+            Assert.Equal(new[] { FullPath("b/1.PNG"), FullPath("b/2.jpg"), FullPath("b/3.bmp") }, files);
+            Assert.StartsWith(FullPath("b"), Pick(picker));
         }
 
         [Fact]
         public void DeletedFileIsNeverPickedAgain()
         {
             var picker = Scan(new[] { "png", "jpg", "bmp" });
-            Goto(picker, Dir("b"));
+            Goto(picker, FullPath("b"));
             var deleted = Pick(picker);
 
             File.Delete(deleted);
@@ -80,13 +80,13 @@ namespace RandomFilePicker.Tests
         public void NextFileLeavesAFolderWhoseFilesAreAllGone()
         {
             var picker = Scan(new[] { "jpg" });
-            Goto(picker, Dir("b/c"));
+            Goto(picker, FullPath("b/c"));
 
-            File.Delete(Dir("b/c/4.jpg"));
+            File.Delete(FullPath("b/c/4.jpg"));
             picker.RefreshDirectories(new[] { picker.CurrentDirectory });
 
-            Assert.Equal(new[] { Dir("b") }, picker.MatchedDirectories);
-            Assert.Equal(Dir("b/2.jpg"), Pick(picker));
+            Assert.Equal(new[] { FullPath("b") }, picker.MatchedDirectories);
+            Assert.Equal(FullPath("b/2.jpg"), Pick(picker));
         }
 
         [Fact]
@@ -94,11 +94,11 @@ namespace RandomFilePicker.Tests
         {
             var picker = Scan(new[] { "png", "jpg", "bmp" });
 
-            Directory.Delete(Dir("b"), true);
-            picker.RefreshDirectories(new[] { Dir("b") });
+            Directory.Delete(FullPath("b"), true);
+            picker.RefreshDirectories(new[] { FullPath("b") });
 
             Assert.Equal(new[] { root }, picker.MatchedDirectories);
-            Assert.Equal(Dir("a.png"), Pick(picker));
+            Assert.Equal(FullPath("a.png"), Pick(picker));
         }
 
         private Picker Scan(string[] filters, Action onDirectory = null, params string[] paths)
@@ -121,7 +121,7 @@ namespace RandomFilePicker.Tests
             while (picker.CurrentDirectory != directory);
         }
 
-        private string Dir(string path)
+        private string FullPath(string path)
         {
             return Path.Combine(root, path.Replace('/', Path.DirectorySeparatorChar));
         }
