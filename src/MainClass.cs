@@ -69,10 +69,17 @@ namespace RandomFilePicker.Console
                     System.Console.WriteLine(Localisation.Opening + path);
                     // Mono's shell-execute starts only files with an execute bit, so on Unix the
                     // desktop's opener is handed the file.
-                    if (Environment.OSVersion.Platform == PlatformID.Unix)
-                        Process.Start("xdg-open", string.Format("\"{0}\"", path));
-                    else
-                        Process.Start(path);
+                    try
+                    {
+                        if (Environment.OSVersion.Platform == PlatformID.Unix)
+                            Process.Start("xdg-open", string.Format("\"{0}\"", path));
+                        else
+                            Process.Start(path);
+                    }
+                    catch (Exception ex)
+                    {
+                        System.Console.WriteLine(Localisation.OpeningFileInExplorer_Error + ex.Message);
+                    }
                     
                     while (true)
                     {
@@ -175,7 +182,13 @@ namespace RandomFilePicker.Console
             var time = TimeSpan.FromSeconds(.5);
             // The key reader runs on its own thread so the countdown can keep redrawing; when the
             // thread ends, a key was pressed and editing is requested.
-            var thread = new Thread(ReadAnyKey);
+            var thread = new Thread(() =>
+            {
+                // Waits in managed code until a key is there, so that Abort can end the wait.
+                while (!System.Console.KeyAvailable)
+                    Thread.Sleep(50);
+                ReadAnyKey();
+            });
             thread.Start();
             // Six half-second ticks give a three-second window; 3 - i / 2 counts 3, 3, 2, 2, 1, 1,
             // so each number shows for one second.
@@ -190,8 +203,8 @@ namespace RandomFilePicker.Console
                     break;
                 }
             }
-            // Ends the pending key read so a later keypress is not swallowed by the leftover
-            // thread once the countdown is over.
+            // Ends the thread's wait for a key so a later keypress is not swallowed by the
+            // leftover thread once the countdown is over.
             if (thread.IsAlive)
                 thread.Abort();
 
