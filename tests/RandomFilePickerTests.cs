@@ -104,7 +104,7 @@ namespace RandomFilePicker.Tests
         private Picker Scan(string[] filters, Action onDirectory = null, params string[] paths)
         {
             var picker = new Picker { ExtensionFilters = filters, PreventDuplicates = true };
-            picker.ScanForDirectories(paths.Length > 0 ? paths : new[] { root }, onDirectory ?? (() => { }));
+            picker.ScanForDirectories(paths.Length > 0 ? paths : new[] { root }, onDirectory);
             return picker;
         }
 
