@@ -59,8 +59,8 @@ namespace RandomFilePicker.Console
             {
                 picker.GetNextFolder(Rallabex.Subsystems.RandomFilePicker.GotoType.Random);
             // Space jumps here to pick another file from the same folder; the outer loop, reached
-            // through F3done, picks a new random folder first.
-            next:
+            // through nextFolder, picks a new random folder first.
+            nextFile:
                 while (true)
                 {
                     picker.GetNextFile(Rallabex.Subsystems.RandomFilePicker.GotoType.Random);
@@ -98,7 +98,7 @@ namespace RandomFilePicker.Console
                         switch (key)
                         {
                             case ConsoleKey.Spacebar:
-                                goto next;
+                                goto nextFile;
                             case ConsoleKey.F1:
                                 System.Console.WriteLine(Localisation.Separator);
                                 System.Console.WriteLine(Localisation.DeleteFolder_Confirmation, picker.CurrentDirectory);
@@ -121,7 +121,7 @@ namespace RandomFilePicker.Console
                                     // The current folder no longer exists, so control leaves to
                                     // the outer loop to choose a new folder instead of picking
                                     // another file from it.
-                                    goto F3done;
+                                    goto nextFolder;
                                 }
                                 break;
                             case ConsoleKey.F2:
@@ -163,11 +163,11 @@ namespace RandomFilePicker.Console
                             default:
                                 // Any key other than the listed hotkeys moves on to a new random
                                 // folder.
-                                goto F3done;
+                                goto nextFolder;
                         }
                     }
                 }
-            F3done:
+            nextFolder:
                 ;
             }
             // ReSharper disable once FunctionNeverReturns
