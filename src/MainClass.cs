@@ -179,7 +179,6 @@ namespace RandomFilePicker.Console
             System.Console.WriteLine(Localisation.NameFilters_Status, string.Join("; ", filters));
 
             var edit = false;
-            var time = TimeSpan.FromSeconds(.5);
             // The key reader runs on its own thread so the countdown can keep redrawing; when the
             // thread ends, a key was pressed and editing is requested.
             var thread = new Thread(() =>
@@ -195,7 +194,7 @@ namespace RandomFilePicker.Console
             for (var i = 0; i < 6; i++)
             {
                 System.Console.Write(Localisation.NameFilters_EditPrompt + (3 - i / 2));
-                Thread.Sleep(time);
+                Thread.Sleep(TimeSpan.FromSeconds(.5));
                 ClearConsoleLine();
                 if (!thread.IsAlive)
                 {
